@@ -17,7 +17,7 @@ namespace IntelMonitorBL
             IsInitialized = true;
             IsPublished = false;
 
-            if (AppCore.HostProcess == VCHostProcess.Agent)
+            if (AppCore.HostProcess == VCHostProcess.VCAgentService)
             {
                 var intelHost = new IntelHost();
                 intelHost.Open();
