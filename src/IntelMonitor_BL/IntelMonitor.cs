@@ -251,11 +251,12 @@ namespace IntelMonitorBL
                 {
                     foreach (var s in _intervalsecond.IntenseProcesses())
                     {
-                        MetricsController.LogItem("VAIOCare", "FrequentlyUsedApps", s.MainModule.Name,
-                            s.nInvocations.ToString(),
-                            Math.Round(s.Runtime.TotalMinutes).ToString());
+                        if (s.MainModule != null)
+                            MetricsController.LogItem("VAIOCare", "FrequentlyUsedApps", s.MainModule.Name,
+                                s.nInvocations.ToString(),
+                                Math.Round(s.Runtime.TotalMinutes).ToString());
 
-                        if (!string.IsNullOrEmpty(s.MainModule.Name))
+                        if (s.MainModule != null && !string.IsNullOrEmpty(s.MainModule.Name))
                         {
                             name = s.MainModule.Name;
                         }
@@ -639,6 +640,7 @@ namespace IntelMonitorBL
         {
             if (isEnableIntel)
             {
+                var isStop = false;
                 try
                 {
                     var reg = VAIOCare.Utilities.VCUtilities.VCCommonFunc.GetRegistryValue("summarizeDate");
@@ -653,7 +655,6 @@ namespace IntelMonitorBL
                         var sdate = Convert.ToDateTime(reg, _culture).AddDays(7);
                         if (sdate <= _currentDateTime)
                         {
-                            var isStop = false;
                             if (global::IntelMonitor.IntelMonitor.IsCollectorRunning())
                             {
                                 isStop = true;
@@ -680,6 +681,8 @@ namespace IntelMonitorBL
                 }
                 catch
                 {
+                    if (isStop)
+                        global::IntelMonitor.IntelMonitor.ToggleCollector(true);
                     var now1 = _currentDateTime;
                     var datetime1 = string.Format(_culture, "{0}/{1:D2}/{2:D2} {3:D2}:{4:D2}:{5:D2}", now1.Year, now1.Month, now1.Day, now1.Hour, now1.Minute, now1.Second);
                     VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue("summarizeDate", datetime1);
@@ -1030,7 +1033,7 @@ namespace IntelMonitorBL
                 }
                 else
                 {
-                    if (string.IsNullOrEmpty(p.MainModule.Name))
+                    if (p.MainModule == null || string.IsNullOrEmpty(p.MainModule.Name))
                         continue;
                     name = p.MainModule.Name;
                 }

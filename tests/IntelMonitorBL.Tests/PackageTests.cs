@@ -46,6 +46,22 @@ namespace IntelMonitorBL.Tests
         }
 
         [Fact]
+        public void WhenTheSummaryFailsTheStoppedCollectorIsRestarted()
+        {
+            using (var host = new Host())
+            {
+                WriteWeek(host, "RunIntelMonitor=true");
+                File.AppendAllText(host.PathOf("IntelData/collector.dat"), "\n2026-11-05T10:00:00,word.exe");
+
+                host.Run("prepare", "2026-11-01");
+                host.Run("prepare", "2026-11-09");
+
+                Assert.False(File.Exists(host.PathOf("IntelData/Summary.sum")));
+                Assert.Equal("running", File.ReadAllText(host.PathOf("IntelData/Collector.state")));
+            }
+        }
+
+        [Fact]
         public void WithoutRunIntelMonitorThePackageIsMadeButNothingIsSummarized()
         {
             using (var host = new Host())
