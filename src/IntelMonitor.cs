@@ -24,8 +24,8 @@ namespace IntelMonitorBL
     [Export(typeof(IMonitor))]
     public class IntelMonitor : IMonitor
     {
-        private const string RegistryvalueIntelperflastcollected = "IntelPerfLastCollected";
-        private const string RegistryvalueInteldatalastcollected = "IntelDataLastCollected";
+        private const string RegistryValueIntelPerfLastCollected = "IntelPerfLastCollected";
+        private const string RegistryValueIntelDataLastCollected = "IntelDataLastCollected";
         private const string OneClickCareBLRes = "OneClickCare";
         private const string Application1001EventsQuery = @"qe Application /rd:true /f:xml /q:*[System[EventID=1001]]";
         private const string System1003EventQuery = @"qe System /rd:true /f:xml /q:*[System[(Level=2)][(EventID=1003)]]";
@@ -99,22 +99,22 @@ namespace IntelMonitorBL
             try
             {
                 localRes = AppCore.ApplicationService.GetInstanceOf<ILocalizationService>();
-                var cur = string.Empty;
-                var old = string.Empty;
-                var dif = string.Empty;
-                int oldval, oldconf;
-                int newval, newconf;
+                var previous = string.Empty;
+                var current = string.Empty;
+                var change = string.Empty;
+                int netConfOld, diskConfOld;
+                int netConfNew, diskConfNew;
 
-                var diskBWOld = _intervalfirst.DeliveredDiskBW(out oldconf);
-                var netBWOld = _intervalfirst.DeliveredNetBW(out oldval);
+                var diskBWOld = _intervalfirst.DeliveredDiskBW(out diskConfOld);
+                var netBWOld = _intervalfirst.DeliveredNetBW(out netConfOld);
                 var bgLoad = _intervalfirst.BackgroundLoad;
 
-                var diskBWNew = _intervalsecond.DeliveredDiskBW(out newconf);
-                var netBWNew = _intervalsecond.DeliveredNetBW(out newval);
+                var diskBWNew = _intervalsecond.DeliveredDiskBW(out diskConfNew);
+                var netBWNew = _intervalsecond.DeliveredNetBW(out netConfNew);
                 var bgLoadNew = _intervalsecond.BackgroundLoad;
 
                 //Delivered Net Bandwidth
-                Fmtrow(netBWOld * 0.001, oldval, netBWNew * 0.001, newval, ref cur, ref old, ref dif);
+                Fmtrow(netBWOld * 0.001, netConfOld, netBWNew * 0.001, netConfNew, ref previous, ref current, ref change);
 
                 //Report
                 if (constructForMetrics)
@@ -129,7 +129,7 @@ namespace IntelMonitorBL
                     };
                     try
                     {
-                        metricEntry.Value = double.TryParse(old, out double parsedValue) ? Convert.ToInt32(parsedValue) : 0;
+                        metricEntry.Value = double.TryParse(current, out double parsedValue) ? Convert.ToInt32(parsedValue) : 0;
                         metricEntry.ResolutionInSeconds = 0;
                         MetricsController.LogItem(metricEntry);
 
@@ -152,13 +152,13 @@ namespace IntelMonitorBL
                     netBandwidthRes = localRes.GetLocalizedResource<string>(OneClickCareBLRes, "05.00_Tiles_6_networkband");
                     kbytesRes = localRes.GetLocalizedResource<string>(OneClickCareBLRes, "05.00_Tiles_KB");
                 }
-                AddTaskEntry("NetworkBandwidth", netBandwidthRes, cur.Trim() + " " + kbytesRes, old.Trim() + " " + kbytesRes, dif.Trim(), "230");
+                AddTaskEntry("NetworkBandwidth", netBandwidthRes, previous.Trim() + " " + kbytesRes, current.Trim() + " " + kbytesRes, change.Trim(), "230");
 
                 //Delivered Disk Bandwidth
-                Fmtrow(diskBWOld * 0.000001, oldconf, diskBWNew * 0.000001, newconf, ref cur, ref old, ref dif);
+                Fmtrow(diskBWOld * 0.000001, diskConfOld, diskBWNew * 0.000001, diskConfNew, ref previous, ref current, ref change);
                 if (constructForMetrics)
                 {
-                    MetricsController.LogItem("VAIOCare", "DiskBandwidth", old.Trim());
+                    MetricsController.LogItem("VAIOCare", "DiskBandwidth", current.Trim());
                     var diskMtrc = new BaseMetricEntry
                     {
                         Area = currentVcVersion,
@@ -171,7 +171,7 @@ namespace IntelMonitorBL
                     };
                     try
                     {
-                        diskMtrc.Value = double.TryParse(old, out double parsedValue) ? Convert.ToInt32(parsedValue) : 0;
+                        diskMtrc.Value = double.TryParse(current, out double parsedValue) ? Convert.ToInt32(parsedValue) : 0;
                         diskMtrc.NewApplicationID = "VAIO Care D";
                         MetricsController.LogItem(diskMtrc);
                     }
@@ -186,10 +186,10 @@ namespace IntelMonitorBL
                     diskBandwidthRes = localRes.GetLocalizedResource<string>(OneClickCareBLRes, "05.00_Tiles_6_diskband");
                     mbytesRes = localRes.GetLocalizedResource<string>(OneClickCareBLRes, "05.00_Tiles_MB");
                 }
-                AddTaskEntry("DiskBandwidth", diskBandwidthRes, cur.Trim() + " " + mbytesRes, old.Trim() + " " + mbytesRes, dif.Trim(), "240");
+                AddTaskEntry("DiskBandwidth", diskBandwidthRes, previous.Trim() + " " + mbytesRes, current.Trim() + " " + mbytesRes, change.Trim(), "240");
 
                 //Delivered CPU Cycles
-                Fmtrow((1 - bgLoad) * 100.0, 3, (1 - bgLoadNew) * 100.0, 3, ref cur, ref old, ref dif);
+                Fmtrow((1 - bgLoad) * 100.0, 3, (1 - bgLoadNew) * 100.0, 3, ref previous, ref current, ref change);
                 if (constructForMetrics)
                 {
                     var cpuMtrc = new BaseMetricEntry
@@ -202,7 +202,7 @@ namespace IntelMonitorBL
                     };
                     try
                     {
-                        cpuMtrc.Value = double.TryParse(old, out double parsedValue) ? Convert.ToInt32(parsedValue) : 0;
+                        cpuMtrc.Value = double.TryParse(current, out double parsedValue) ? Convert.ToInt32(parsedValue) : 0;
                         cpuMtrc.ResolutionInSeconds = 0;
                         MetricsController.LogItem(cpuMtrc);
 
@@ -224,7 +224,7 @@ namespace IntelMonitorBL
                     cpuAvailableRes = localRes.GetLocalizedResource<string>(OneClickCareBLRes, "05.00_Tiles_6_cpuavailable");
                 }
 
-                AddTaskEntry("CPUAvailable", cpuAvailableRes, cur.Trim() + "%", old.Trim() + "%", dif.Trim(), "250");
+                AddTaskEntry("CPUAvailable", cpuAvailableRes, previous.Trim() + "%", current.Trim() + "%", change.Trim(), "250");
             }
             catch
             {
@@ -477,7 +477,7 @@ namespace IntelMonitorBL
                 };
                MetricsController.LogItem(initialShutdownBootTimeCutoffCountEntry);
 
-                var ShutdownBootTimeCutoffCountEntry = new BaseMetricEntry()
+                var shutdownBootTimeCutoffCountEntry = new BaseMetricEntry()
                 {
                     NewApplicationID = "VAIO Care D",
                     Area = currentVcVersion,
@@ -490,7 +490,7 @@ namespace IntelMonitorBL
                     EndTicks = _intervalsecond.intervalend.Ticks,
                     ResolutionInSeconds = 604800
                 };
-                MetricsController.LogItem(ShutdownBootTimeCutoffCountEntry);
+                MetricsController.LogItem(shutdownBootTimeCutoffCountEntry);
 
                 var shutdownTimeMtrc = new BaseMetricEntry()
                 {
@@ -574,24 +574,24 @@ namespace IntelMonitorBL
 
                 CreateInterval(start, end, true);
 
-                var uplDir = Directory.Exists(upldReportsDir) ? Directory.GetFiles(upldReportsDir, "*.*") : new string[0];
+                var uplFiles = Directory.Exists(upldReportsDir) ? Directory.GetFiles(upldReportsDir, "*.*") : new string[0];
 
-                if (uplDir.Length > 0)
+                if (uplFiles.Length > 0)
                 {
-                    var Plistdata = new CollectIntelFileData();
+                    var plistData = new CollectIntelFileData();
 
-                    Plistdata.CollectInfoFromBATT();
-                    Plistdata.CollectInfoFromTHERM();
-                    Plistdata.CollectInfoFromSCP();
-                    Plistdata.CollectInfoFromPlist();
+                    plistData.CollectInfoFromBATT();
+                    plistData.CollectInfoFromTHERM();
+                    plistData.CollectInfoFromSCP();
+                    plistData.CollectInfoFromPlist();
 
-                    var plistdataByVI = new CollectIntelFilesDataByVI();
-                    plistdataByVI.CollectInfoFromPlist();
-                    plistdataByVI.CollectInfoFromTdt("SCP");
-                    plistdataByVI.CollectInfoFromTdt("WIFI");
-                    plistdataByVI.CollectInfoFromTdt("THERM");
-                    plistdataByVI.CollectInfoFromTdt("FGND");
-                    plistdataByVI.CollectInfoFromTdt("BATT");
+                    var plistDataByVI = new CollectIntelFilesDataByVI();
+                    plistDataByVI.CollectInfoFromPlist();
+                    plistDataByVI.CollectInfoFromTdt("SCP");
+                    plistDataByVI.CollectInfoFromTdt("WIFI");
+                    plistDataByVI.CollectInfoFromTdt("THERM");
+                    plistDataByVI.CollectInfoFromTdt("FGND");
+                    plistDataByVI.CollectInfoFromTdt("BATT");
                     var gzip = new GZip();
                     var result = gzip.Compress(upldReportsDir, "*.*", SearchOption.TopDirectoryOnly, VCPathManager.IntelDataFolderPath, zipFileName, true);
 
@@ -612,15 +612,15 @@ namespace IntelMonitorBL
 
                         // read Zip file as Binary
                         var readBytes = File.ReadAllBytes(zpFile);
-                        var Buffer = new StringBuilder(readBytes.Length);
+                        var buffer = new StringBuilder(readBytes.Length);
 
                         foreach (byte b in readBytes)
                         {
-                            Buffer.Append((char)b);
+                            buffer.Append((char)b);
                         }
 
                         // convert Binary data to AES
-                        File.WriteAllText(encZpFile, rjAlgorithm.Encrypt(Buffer.ToString()));
+                        File.WriteAllText(encZpFile, rjAlgorithm.Encrypt(buffer.ToString()));
 
                         // delete binary data
                         File.Delete(zpFile);
@@ -683,9 +683,9 @@ namespace IntelMonitorBL
                 {
                     if (isStop)
                         global::IntelMonitor.IntelMonitor.ToggleCollector(true);
-                    var now1 = _currentDateTime;
-                    var datetime1 = string.Format(_culture, "{0}/{1:D2}/{2:D2} {3:D2}:{4:D2}:{5:D2}", now1.Year, now1.Month, now1.Day, now1.Hour, now1.Minute, now1.Second);
-                    VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue("summarizeDate", datetime1);
+                    var now = _currentDateTime;
+                    var datetime = string.Format(_culture, "{0}/{1:D2}/{2:D2} {3:D2}:{4:D2}:{5:D2}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
+                    VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue("summarizeDate", datetime);
                 }
             }
 
@@ -869,7 +869,7 @@ namespace IntelMonitorBL
             }
 
             var list = new Dictionary<string, long>();
-            var list1 = new Dictionary<string, long>();
+            var moduleList = new Dictionary<string, long>();
             var name = string.Empty;
             foreach (var p in blist)
             {
@@ -901,9 +901,9 @@ namespace IntelMonitorBL
                     name = p.ProcessDescription;
                 }
 
-                if (!list1.ContainsKey(name))
+                if (!moduleList.ContainsKey(name))
                 {
-                    list1.Add(name, Convert.ToInt64(p.Busytime));
+                    moduleList.Add(name, Convert.ToInt64(p.Busytime));
                 }
 
                 if (!string.IsNullOrEmpty(p.ProcessDescription))
@@ -961,10 +961,10 @@ namespace IntelMonitorBL
                 counter++;
             }
 
-            var arg = SortDictionary(list1);
+            var sortedModules = SortDictionary(moduleList);
             counter = 0;
             var currentVcVersion = VAIOCare.Utilities.VCUtilities.VCCommonFunc.Instance.GetBuildVersion();
-            foreach (var data in arg)
+            foreach (var data in sortedModules)
             {
                 if (counter >= 6)
                     break;
@@ -1261,16 +1261,16 @@ namespace IntelMonitorBL
                             DateTime? systemTime = ConvertToDate(systemTimeValue);
                             if (systemTime.HasValue && start <= systemTime.Value && systemTime.Value <= end)
                             {
-                                var oma = evt.FindChild("EventData");
-                                var eventNode = oma.GetChildContentByIndex(2);
+                                var eventData = evt.FindChild("EventData");
+                                var eventName = eventData.GetChildContentByIndex(2);
                                 var dtimestamp = DateTime.Parse(systemTimeValue, _culture);
-                                if (eventNode.Equals("APPCRASH"))
+                                if (eventName.Equals("APPCRASH"))
                                 {
-                                    var resultBucket = oma.GetChildContentByIndex(0);
-                                    var application = oma.GetChildContentByIndex(5);
-                                    var applicationVersion = oma.GetChildContentByIndex(6);
-                                    var dependcyName = oma.GetChildContentByIndex(8);
-                                    var dependcyVersion = oma.GetChildContentByIndex(9);
+                                    var resultBucket = eventData.GetChildContentByIndex(0);
+                                    var application = eventData.GetChildContentByIndex(5);
+                                    var applicationVersion = eventData.GetChildContentByIndex(6);
+                                    var dependencyName = eventData.GetChildContentByIndex(8);
+                                    var dependencyVersion = eventData.GetChildContentByIndex(9);
                                     var extensionKey = new List<string> { "BacketID", resultBucket };
                                     var mtrc = new BaseMetricEntry
                                     {
@@ -1293,17 +1293,17 @@ namespace IntelMonitorBL
                                     MetricsController.LogItem(mtrc);
                                     extensionKey.Clear();
                                     extensionKey.Add("DependcyInfo");
-                                    extensionKey.Add(dependcyName);
-                                    extensionKey.Add(dependcyVersion);
+                                    extensionKey.Add(dependencyName);
+                                    extensionKey.Add(dependencyVersion);
                                     MetricsController.LogItem(mtrc);
                                 }
-                                else if (eventNode.Equals("MoAppCrash"))
+                                else if (eventName.Equals("MoAppCrash"))
                                 {
-                                    var resultBucket = oma.GetChildContentByIndex(0);
-                                    var application = oma.GetChildContentByIndex(5);
-                                    var applicationVersion = oma.GetChildContentByIndex(7);
-                                    var dependcyName = oma.GetChildContentByIndex(9);
-                                    var dependcyVersion = oma.GetChildContentByIndex(10);
+                                    var resultBucket = eventData.GetChildContentByIndex(0);
+                                    var application = eventData.GetChildContentByIndex(5);
+                                    var applicationVersion = eventData.GetChildContentByIndex(7);
+                                    var dependencyName = eventData.GetChildContentByIndex(9);
+                                    var dependencyVersion = eventData.GetChildContentByIndex(10);
                                     var extensionKey = new List<string> { "BacketID", resultBucket };
                                     var mtrc = new BaseMetricEntry()
                                     {
@@ -1326,13 +1326,13 @@ namespace IntelMonitorBL
                                     MetricsController.LogItem(mtrc);
                                     extensionKey.Clear();
                                     extensionKey.Add("DependcyInfo");
-                                    extensionKey.Add(dependcyName);
-                                    extensionKey.Add(dependcyVersion);
+                                    extensionKey.Add(dependencyName);
+                                    extensionKey.Add(dependencyVersion);
                                     MetricsController.LogItem(mtrc);
                                 }
-                                else if (eventNode.Equals("BlueScreen"))
+                                else if (eventName.Equals("BlueScreen"))
                                 {
-                                    var resultBucket = oma.GetChildContentByIndex(0);
+                                    var resultBucket = eventData.GetChildContentByIndex(0);
                                     var extensionKey = new List<string> { "BacketID", resultBucket };
                                     var mtrc = new BaseMetricEntry()
                                     {
@@ -1410,8 +1410,8 @@ namespace IntelMonitorBL
 
                 if (xmlEvents == null)
                 {
-                    var lang = LaunchProgram("wevtutil", query, "", false);
-                    xmlEvents = String.Format("<rootNode>{0}</rootNode>", lang);
+                    var output = LaunchProgram("wevtutil", query, "", false);
+                    xmlEvents = String.Format("<rootNode>{0}</rootNode>", output);
                 }
 
                 switch (queryType)
@@ -1436,7 +1436,7 @@ namespace IntelMonitorBL
 
             return xmlEvtDoc;
         }
-        private void CreateMonthlyIntelReport()
+        private void CreateWeeklyMetricsReport()
         {
             try
             {
@@ -1477,7 +1477,7 @@ namespace IntelMonitorBL
         }
         private void SetDateIntelPerformanceLastCollected()
         {
-            VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue(RegistryvalueIntelperflastcollected, FormattedDateTime);
+            VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue(RegistryValueIntelPerfLastCollected, FormattedDateTime);
         }
         public void PrepareIntelData(DateTime currentDateTime)
         {
@@ -1514,7 +1514,7 @@ namespace IntelMonitorBL
                 {
                     _currentDateTime = currentDateTime;
                     Initialize();
-                    CreateMonthlyIntelReport();
+                    CreateWeeklyMetricsReport();
                 }
                 else
                 {
@@ -1552,13 +1552,13 @@ namespace IntelMonitorBL
         }
         private void SetDateIntelDataLastCollected()
         {
-            VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue(RegistryvalueInteldatalastcollected, FormattedDateTime);
+            VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue(RegistryValueIntelDataLastCollected, FormattedDateTime);
         }
 
         private DateTime GetDateIntelDataLastCollected()
         {
             var defaultDate = _currentDateTime;
-            var regDate = GetRegistryDate(RegistryvalueInteldatalastcollected);
+            var regDate = GetRegistryDate(RegistryValueIntelDataLastCollected);
             if (regDate.HasValue)
             {
                 defaultDate = regDate.Value;
@@ -1573,7 +1573,7 @@ namespace IntelMonitorBL
         private DateTime GetDateIntelPerformanceLastCollected()
         {
             var defaultDate = _currentDateTime;
-            var regDate = GetRegistryDate(RegistryvalueIntelperflastcollected);
+            var regDate = GetRegistryDate(RegistryValueIntelPerfLastCollected);
 
             if (regDate.HasValue)
             {
