@@ -242,7 +242,7 @@ namespace IntelMonitorBL
 
             try
             {
-                //Logical Estimator-3: (S18)Most Frequently Used Applications
+                //Most Frequently Used Applications
                 var dictInvocation = new Dictionary<string, int>();
                 var name = string.Empty;
                 WriteMostLaunchProcess(_intervalsecond.IntenseProcesses());
@@ -290,7 +290,7 @@ namespace IntelMonitorBL
                 AddBasicEntry("mostInv", "MostFrequentlyUsedApplications", unknownRes, "260");
             }
 
-            //Logical Estimator-4: (22)Most Intensive Background Processes
+            //Most Intensive Background Processes
 
             try
             {
@@ -1173,7 +1173,7 @@ namespace IntelMonitorBL
                 var loader = new XMLWrapper();
                 if (loader.LoadXmlFile(path))
                 {
-                    var root = loader.GetRoot2();
+                    loader.GetRoot2();
                     for (var i = 0; i < loader.NumChildren; i++)
                     {
                         if (!_ignoreList.Contains(loader.GetChildContentByIndex(i).ToLowerInvariant()))
