@@ -95,7 +95,7 @@ namespace IntelMonitorBL
             var minutesRes = string.Empty;
             var secondsRes = string.Empty;
             var unknownRes = string.Empty;
-            var currentVcVersion = VAIOCare.Utilities.VCUtilities.VCCommonFunc.Instance.GetBuildVersion();
+            var currentVcVersion = VCCommonFunc.Instance.GetBuildVersion();
             try
             {
                 localRes = AppCore.ApplicationService.GetInstanceOf<ILocalizationService>();
@@ -643,12 +643,12 @@ namespace IntelMonitorBL
                 var isStop = false;
                 try
                 {
-                    var reg = VAIOCare.Utilities.VCUtilities.VCCommonFunc.GetRegistryValue("summarizeDate");
+                    var reg = VCCommonFunc.GetRegistryValue("summarizeDate");
                     if (String.IsNullOrEmpty(reg))
                     {
                         var now = _currentDateTime;
                         var datetime = string.Format(_culture, "{0}/{1:D2}/{2:D2} {3:D2}:{4:D2}:{5:D2}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
-                        VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue("summarizeDate", datetime);
+                        VCCommonFunc.SetRegistryValue("summarizeDate", datetime);
                     }
                     else
                     {
@@ -661,14 +661,14 @@ namespace IntelMonitorBL
                                 global::IntelMonitor.IntelMonitor.ToggleCollector(false);
                             }
                             var interval = CreateInterval(Convert.ToDateTime(reg, _culture), _currentDateTime, false);
-                            Analyzer.Summarize.saveInterval(interval, VAIOCare.Utilities.VCUtilities.VCPathManager.IntelDataFolderPath, true);
+                            Analyzer.Summarize.saveInterval(interval, VCPathManager.IntelDataFolderPath, true);
                             var now = _currentDateTime;
                             var datetime = string.Format(_culture, "{0}/{1:D2}/{2:D2} {3:D2}:{4:D2}:{5:D2}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
-                            VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue("summarizeDate", datetime);
+                            VCCommonFunc.SetRegistryValue("summarizeDate", datetime);
                             try
                             {
-                                DeleteMultipleFiles(VAIOCare.Utilities.VCUtilities.VCPathManager.IntelDataFolderPath, "*.dat");
-                                DeleteMultipleFiles(VAIOCare.Utilities.VCUtilities.VCPathManager.IntelDataFolderPath, "*.xml");
+                                DeleteMultipleFiles(VCPathManager.IntelDataFolderPath, "*.dat");
+                                DeleteMultipleFiles(VCPathManager.IntelDataFolderPath, "*.xml");
                             }
                             catch
                             {
@@ -685,7 +685,7 @@ namespace IntelMonitorBL
                         global::IntelMonitor.IntelMonitor.ToggleCollector(true);
                     var now = _currentDateTime;
                     var datetime = string.Format(_culture, "{0}/{1:D2}/{2:D2} {3:D2}:{4:D2}:{5:D2}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
-                    VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue("summarizeDate", datetime);
+                    VCCommonFunc.SetRegistryValue("summarizeDate", datetime);
                 }
             }
 
@@ -963,7 +963,7 @@ namespace IntelMonitorBL
 
             var sortedModules = SortDictionary(moduleList);
             counter = 0;
-            var currentVcVersion = VAIOCare.Utilities.VCUtilities.VCCommonFunc.Instance.GetBuildVersion();
+            var currentVcVersion = VCCommonFunc.Instance.GetBuildVersion();
             foreach (var data in sortedModules)
             {
                 if (counter >= 6)
@@ -1166,7 +1166,7 @@ namespace IntelMonitorBL
         private void LoadIgnoreList()
         {
             _ignoreList = new List<string>();
-            var path = VAIOCare.Utilities.VCUtilities.VCPathManager.IgnoreListFilePath;
+            var path = VCPathManager.IgnoreListFilePath;
 
             if (File.Exists(path))
             {
@@ -1228,12 +1228,12 @@ namespace IntelMonitorBL
 
             dtelconfig.SaveDatForUpload = unchecked((Interval.dtConfigInfo.SaveDatForUploadFlag)(-1));
             dtelconfig.RequestPeerRept = unchecked((Interval.dtConfigInfo.RequestPeerReptFlag)(-1));
-            var lastBooted = VAIOCare.Utilities.VCUtilities.VCCommonFunc.GetRegistryValue("FirstBoot");
+            var lastBooted = VCCommonFunc.GetRegistryValue("FirstBoot");
             var dtelsys = new Interval.dtSysInfo(hardware, os, os, spLevel, bios, lastBooted);
             var interval = new Interval(VCPathManager.IntelDataFolderPath, start, stop, dtelconfig, dtelsys);
-            DeleteMultipleFiles(VAIOCare.Utilities.VCUtilities.VCPathManager.IntelDataFolderPath, "*.xml");
-            DeleteMultipleFiles(VAIOCare.Utilities.VCUtilities.VCPathManager.IntelDataFolderPath, "*.plist");
-            DeleteMultipleFiles(VAIOCare.Utilities.VCUtilities.VCPathManager.IntelDataFolderPath, "*.tdt");
+            DeleteMultipleFiles(VCPathManager.IntelDataFolderPath, "*.xml");
+            DeleteMultipleFiles(VCPathManager.IntelDataFolderPath, "*.plist");
+            DeleteMultipleFiles(VCPathManager.IntelDataFolderPath, "*.tdt");
             return interval;
         }
 
@@ -1246,7 +1246,7 @@ namespace IntelMonitorBL
                 var xmlEvtDoc = SubmitQuery(QueryType.Application1001);
                 if (xmlEvtDoc == null)
                     return;
-                var currentVcVersion = VAIOCare.Utilities.VCUtilities.VCCommonFunc.Instance.GetBuildVersion();
+                var currentVcVersion = VCCommonFunc.Instance.GetBuildVersion();
                 for (var evt = xmlEvtDoc.FirstChild(); evt != null; evt = evt.NextSibling())
                 {
                     try
@@ -1477,7 +1477,7 @@ namespace IntelMonitorBL
         }
         private void SetDateIntelPerformanceLastCollected()
         {
-            VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue(RegistryValueIntelPerfLastCollected, FormattedDateTime);
+            VCCommonFunc.SetRegistryValue(RegistryValueIntelPerfLastCollected, FormattedDateTime);
         }
         public void PrepareIntelData(DateTime currentDateTime)
         {
@@ -1552,7 +1552,7 @@ namespace IntelMonitorBL
         }
         private void SetDateIntelDataLastCollected()
         {
-            VAIOCare.Utilities.VCUtilities.VCCommonFunc.SetRegistryValue(RegistryValueIntelDataLastCollected, FormattedDateTime);
+            VCCommonFunc.SetRegistryValue(RegistryValueIntelDataLastCollected, FormattedDateTime);
         }
 
         private DateTime GetDateIntelDataLastCollected()
@@ -1600,7 +1600,7 @@ namespace IntelMonitorBL
         private DateTime? GetRegistryDate(string key)
         {
             DateTime? defaultDate = null;
-            var regDate = VAIOCare.Utilities.VCUtilities.VCCommonFunc.GetRegistryValue(key);
+            var regDate = VCCommonFunc.GetRegistryValue(key);
             DateTime parsedRegDateTime;
             if (!String.IsNullOrEmpty(regDate) && DateTime.TryParseExact(regDate, "yyyy/MM/dd", MetricsUtility.USCulture, DateTimeStyles.None, out parsedRegDateTime))
             {
