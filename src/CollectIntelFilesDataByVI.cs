@@ -188,7 +188,7 @@ namespace IntelMonitorBL
                         strFileContent = sr.ReadToEnd();
                     }
                     
-                    RecordplistFile(strFileContent);
+                    RecordPlistFile(strFileContent);
                 }
                 result = true;
             }
@@ -201,7 +201,7 @@ namespace IntelMonitorBL
             return result;
         }
 
-        private void RecordplistFile(string fileContent)
+        private void RecordPlistFile(string fileContent)
         {
             string headerContent = string.Empty;
             string processContent = string.Empty;
@@ -217,10 +217,10 @@ namespace IntelMonitorBL
             string columnsName = string.Empty;
             //Plist表头中的SerialNum字段的值
             string serialNum = string.Empty;
-            RecordplistHeadInfo(headerContent,ref columnsName, ref serialNum);
+            RecordPlistHeadInfo(headerContent,ref columnsName, ref serialNum);
 
             //Plist 进程
-            RecordplistProcessInfo(columnsName,serialNum, processContent);
+            RecordPlistProcessInfo(columnsName,serialNum, processContent);
             
         }
 
@@ -230,7 +230,7 @@ namespace IntelMonitorBL
         /// <param name="headContent"></param>
         /// <param name="columnsName"></param>
         /// <param name="serialNum"></param>
-        private void RecordplistHeadInfo(string headContent, ref string columnsName, ref string serialNum)
+        private void RecordPlistHeadInfo(string headContent, ref string columnsName, ref string serialNum)
         { 
             string[] headLines = headContent.Split('\n');
             string areaValue =  VCCommonFunc.Instance.GetBuildVersion();
@@ -279,7 +279,7 @@ namespace IntelMonitorBL
         /// <summary>
         /// 记录Plist文件中的具体进程信息
         /// </summary>
-        private void RecordplistProcessInfo(string columnsName, string serialNum, string processContent)
+        private void RecordPlistProcessInfo(string columnsName, string serialNum, string processContent)
         {
             string[] processLines = processContent.Split('\n');
 
@@ -365,7 +365,7 @@ namespace IntelMonitorBL
             pos = fileContent.IndexOf(@"[PStateHistograms]");
             if (pos != -1 && pos < fileContent.Length)
             {
-                cState = fileContent.Substring(pos, fileContent.Length - pos - 1);
+                pState = fileContent.Substring(pos, fileContent.Length - pos - 1);
                 fileContent = fileContent.Substring(0, pos);
             }
 
@@ -373,7 +373,7 @@ namespace IntelMonitorBL
             pos = fileContent.IndexOf(@"[CStateAverages]");
             if (pos != -1 && pos < fileContent.Length)
             {
-                pState = fileContent.Substring(pos, fileContent.Length - pos - 1);
+                cState = fileContent.Substring(pos, fileContent.Length - pos - 1);
                 fileContent = fileContent.Substring(0, pos);
             }
 
@@ -454,10 +454,10 @@ namespace IntelMonitorBL
             RecordSState(sState, serialNum, dtStart, dtEnd);
 
             //C-State
-            RecordCPState(pState, serialNum, dtStart, dtEnd);
+            RecordCPState(cState, serialNum, dtStart, dtEnd);
 
             //P-State
-            RecordCPState(cState, serialNum, dtStart, dtEnd);
+            RecordCPState(pState, serialNum, dtStart, dtEnd);
         }
 
         private void RecordSState(string sState, string serialNum, DateTime start, DateTime end)
@@ -467,7 +467,7 @@ namespace IntelMonitorBL
             string result = "Local DownTime,Local UpTime,UTC DownTimestamp(FileTime format),UTC UpTimestamp(FileTime format),DownType";
             string areaValue =  VCCommonFunc.Instance.GetBuildVersion();
             List<string> extensionList = new List<string>();
-            BaseMetricEntry sStatebaseDataEntry = new BaseMetricEntry
+            BaseMetricEntry sStateBaseDataEntry = new BaseMetricEntry
             {
                 NewApplicationID = "VAIO Care D",
                 Area = areaValue,
@@ -489,16 +489,16 @@ namespace IntelMonitorBL
                 }
                 extensionList.Clear();
                 extensionList.Add(extension);
-                sStatebaseDataEntry.ExtensionKeys = extensionList;
+                sStateBaseDataEntry.ExtensionKeys = extensionList;
 
-                MetricsController.LogItem(sStatebaseDataEntry, false);
+                MetricsController.LogItem(sStateBaseDataEntry, false);
             }
         }
 
-        private void RecordCPState(string cStateContent, string serialNum, DateTime start, DateTime end)
+        private void RecordCPState(string cpStateContent, string serialNum, DateTime start, DateTime end)
         {
             //从SCP PState和CState的内容中截取相应信息
-            string[] lines = cStateContent.Split('\n');
+            string[] lines = cpStateContent.Split('\n');
 
             string result1 = string.Empty;
             string result2 = string.Empty;
@@ -512,7 +512,7 @@ namespace IntelMonitorBL
             }
             string areaValue =  VCCommonFunc.Instance.GetBuildVersion();
             List<string> extensionList = new List<string>();
-            BaseMetricEntry pStatebaseDataEntry = new BaseMetricEntry
+            BaseMetricEntry cpStateBaseDataEntry = new BaseMetricEntry
             {
                 NewApplicationID = "VAIO Care D",
                 Area = areaValue,
@@ -535,8 +535,8 @@ namespace IntelMonitorBL
 
                 extensionList.Clear();
                 extensionList.Add(result2);
-                pStatebaseDataEntry.ExtensionKeys = extensionList;
-                MetricsController.LogItem(pStatebaseDataEntry, false);
+                cpStateBaseDataEntry.ExtensionKeys = extensionList;
+                MetricsController.LogItem(cpStateBaseDataEntry, false);
             }
         }
         #endregion
@@ -545,10 +545,10 @@ namespace IntelMonitorBL
         private void RecordFgndExeInfo(String profileName, String fgndContent, string serialNum)
         {
             //从FGND Report中截取VersionDate信息
-            int versionDatePos = fgndContent.IndexOf(@"[HeaderV5]");
-            if (versionDatePos != -1 && versionDatePos < fgndContent.Length)
+            int headerPos = fgndContent.IndexOf(@"[HeaderV5]");
+            if (headerPos != -1 && headerPos < fgndContent.Length)
             {
-                string versionDateContent = fgndContent.Substring(0, versionDatePos - 1);
+                string versionDateContent = fgndContent.Substring(0, headerPos - 1);
                 string[] lines = versionDateContent.Split('\n');
 
                 string areaValue =  VCCommonFunc.Instance.GetBuildVersion();
@@ -569,7 +569,7 @@ namespace IntelMonitorBL
             //从Header信息中记录开始时间和结束时间
             if (winSizePos != -1 && winSizePos < fgndContent.Length)
             {
-                string headerInfo = fgndContent.Substring(versionDatePos, winSizePos - versionDatePos);
+                string headerInfo = fgndContent.Substring(headerPos, winSizePos - headerPos);
                 string headerTimeInfo = headerInfo.Split('\n')[1];
 
                 DateTime.TryParse(headerTimeInfo.Split(',')[0], out dtStart);
@@ -589,14 +589,14 @@ namespace IntelMonitorBL
         }
         #endregion
 
-        #region Base Functions for Therm Therm
+        #region Base Functions for Therm File
         private void RecordThermInfo(String profileName, String thermContent, string serialNum)
         {
             //从Therm Report中截取VersionDate信息
-            int versionDatePos = thermContent.IndexOf(@"[HeaderV5]");
-            if (versionDatePos != -1 && versionDatePos < thermContent.Length)
+            int headerPos = thermContent.IndexOf(@"[HeaderV5]");
+            if (headerPos != -1 && headerPos < thermContent.Length)
             {
-                string versionDateContent = thermContent.Substring(0, versionDatePos - 1);
+                string versionDateContent = thermContent.Substring(0, headerPos - 1);
                 string[] lines = versionDateContent.Split('\n');
 
                 string areaValue =  VCCommonFunc.Instance.GetBuildVersion();
@@ -615,9 +615,9 @@ namespace IntelMonitorBL
             DateTime dtStart = DateTime.UtcNow;
             DateTime dtEnd = DateTime.UtcNow;
             //从Header中记录开始时间和结束时间
-            if (coreTempOffsetDataPos != -1 && versionDatePos < coreTempOffsetDataPos)
+            if (coreTempOffsetDataPos != -1 && headerPos < coreTempOffsetDataPos)
             {
-                string headerInfo = thermContent.Substring(versionDatePos, coreTempOffsetDataPos - versionDatePos);
+                string headerInfo = thermContent.Substring(headerPos, coreTempOffsetDataPos - headerPos);
                 string headerTimeInfo = headerInfo.Split('\n')[1];
 
                 DateTime.TryParse(headerTimeInfo.Split(',')[0], out dtStart);
@@ -633,14 +633,14 @@ namespace IntelMonitorBL
         }
         #endregion
 
-        #region Base Functions for Batt Therm
+        #region Base Functions for Batt File
         private void RecordBattInfo(String profileName, String battContent, String serialNum)
         {
             //从Batt Report中截取VersionDate信息
-            int versionDatePos = battContent.IndexOf(@"[HeaderV5]");
-            if (versionDatePos != -1 && versionDatePos < battContent.Length)
+            int headerPos = battContent.IndexOf(@"[HeaderV5]");
+            if (headerPos != -1 && headerPos < battContent.Length)
             {
-                string versionDateContent = battContent.Substring(0, versionDatePos - 1);
+                string versionDateContent = battContent.Substring(0, headerPos - 1);
                 string[] lines = versionDateContent.Split('\n');
 
                 string areaValue =  VCCommonFunc.Instance.GetBuildVersion();
@@ -659,9 +659,9 @@ namespace IntelMonitorBL
             DateTime dtStart = DateTime.UtcNow;
             DateTime dtEnd = DateTime.UtcNow;
             //从Header中记录开始时间和结束时间
-            if (battCyclesPos != -1 && versionDatePos < battCyclesPos)
+            if (battCyclesPos != -1 && headerPos < battCyclesPos)
             {
-                string headerInfo = battContent.Substring(versionDatePos, battCyclesPos - versionDatePos);
+                string headerInfo = battContent.Substring(headerPos, battCyclesPos - headerPos);
                 string headerTimeInfo = headerInfo.Split('\n')[1];
 
                 DateTime.TryParse(headerTimeInfo.Split(',')[0], out dtStart);
@@ -712,10 +712,10 @@ namespace IntelMonitorBL
         private void RecordWifiInfo(String wifiContent)
         {
             //从Wifi Report中截取VersionDate信息
-            int wifStatesPos = wifiContent.IndexOf(@"[HeaderV5]");
-            if (wifStatesPos != -1 && wifStatesPos < wifiContent.Length)
+            int headerPos = wifiContent.IndexOf(@"[HeaderV5]");
+            if (headerPos != -1 && headerPos < wifiContent.Length)
             {
-                string versionDateContent = wifiContent.Substring(0, wifStatesPos - 1);
+                string versionDateContent = wifiContent.Substring(0, headerPos - 1);
                 string[] lines = versionDateContent.Split('\n');
 
                 string areaValue =  VCCommonFunc.Instance.GetBuildVersion();
@@ -737,9 +737,9 @@ namespace IntelMonitorBL
 
             //从Header中记录开始时间和结束时间
             int wifiStatesPos = wifiContent.IndexOf(@"[WifiStates]");
-            if (wifiStatesPos != -1 && wifStatesPos < wifiStatesPos)
+            if (wifiStatesPos != -1 && headerPos < wifiStatesPos)
             {
-                headerInfo = wifiContent.Substring(wifStatesPos, wifiStatesPos - wifStatesPos);
+                headerInfo = wifiContent.Substring(headerPos, wifiStatesPos - headerPos);
                 string[] headerLines = headerInfo.Split('\n');
                 if (headerLines.Length > 1 && headerLines[0].Length > 1 && headerLines[1].Length > 1)
                 { 
