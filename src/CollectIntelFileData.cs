@@ -182,7 +182,7 @@ namespace IntelMonitorBL
 
                 if (Directory.Exists(UpldReports))
                 {
-                    string[] SCPfiles = Directory.GetFiles(UpldReports, "*.tdt");
+                    string[] THERMfiles = Directory.GetFiles(UpldReports, "*.tdt");
 
                     string fileContent = string.Empty;
                     string tmpContent = string.Empty;
@@ -190,7 +190,7 @@ namespace IntelMonitorBL
 
                     int index = -1;
 
-                    foreach (string filePath in SCPfiles)
+                    foreach (string filePath in THERMfiles)
                     {
                         index = filePath.LastIndexOf("\\");
                         if (index != -1)
@@ -331,16 +331,14 @@ namespace IntelMonitorBL
 
         private void ProcessBattCycle(string battCycleContent, ref int cycleCount)
         {
-            string ln = string.Empty;
             string cntstr = string.Empty;
 
             string[] lns = battCycleContent.Split('\n');
             foreach(string line in lns)
             {
-                ln = line;
-                if(!string.IsNullOrEmpty(ln))
+                if(!string.IsNullOrEmpty(line))
                 {
-                    string[] words = ln.Split(',');
+                    string[] words = line.Split(',');
                     if ( words.Length>1 && words[0].Contains("[Power-BattCycles]") == false)
                     {
                         cntstr = words[1].Remove(words[1].Length - 1);
@@ -377,7 +375,7 @@ namespace IntelMonitorBL
 
         private void AnalyzeCoreTempContent(List<string> coreTempContents, string headerContent)
         {
-            string ConTempcontent = string.Empty;
+            string coreTempContent = string.Empty;
             string tmpContent = string.Empty;
             string lnContent = string.Empty; 
 
@@ -386,15 +384,15 @@ namespace IntelMonitorBL
 
             for (int i = 0; i < coreTempContents.Count; i++)
             {
-                ConTempcontent = coreTempContents[i];
+                coreTempContent = coreTempContents[i];
 
-                index1 = ConTempcontent.IndexOf("[HeaderV5]");
-                index2 = ConTempcontent.IndexOf("[CoreTempOffsetData]");
+                index1 = coreTempContent.IndexOf("[HeaderV5]");
+                index2 = coreTempContent.IndexOf("[CoreTempOffsetData]");
                 if (index1 != -1 && index2 != -1)
                 {
-                    tmpContent = ConTempcontent.Substring(index1, index2 - index1);
+                    tmpContent = coreTempContent.Substring(index1, index2 - index1);
 
-                    lnContent = ConTempcontent.Substring(index2, ConTempcontent.Length - index2 - 1);
+                    lnContent = coreTempContent.Substring(index2, coreTempContent.Length - index2 - 1);
                 }
 
                 string[] lns = lnContent.Split('\n');
@@ -427,7 +425,7 @@ namespace IntelMonitorBL
         {
             string[] lines = cStateContent.Split('\n');
 
-            string cpuName = string.Empty;
+            string line = string.Empty;
             string value = string.Empty;
 
             double dVal = 0;
@@ -451,10 +449,10 @@ namespace IntelMonitorBL
 
             for (int i = 0; i < lines.Length; i++)
             {
-                cpuName = lines[i];
-                if (!string.IsNullOrEmpty(cpuName) && cpuName.Contains("_Total"))
+                line = lines[i];
+                if (!string.IsNullOrEmpty(line) && line.Contains("_Total"))
                 {
-                    value = cpuName.Split(',')[4];
+                    value = line.Split(',')[4];
                     if (double.TryParse(value, out dVal))
                     {
                         intVal = Convert.ToInt32(dVal);
@@ -546,7 +544,7 @@ namespace IntelMonitorBL
                 DateTime endTime = DateTime.UtcNow;
                 int colIndex = 0;
 
-                List<ProcessInfo> Processlist = new List<ProcessInfo>();
+                List<ProcessInfo> processList = new List<ProcessInfo>();
                 List<LogInfo> totalTimeRunInfoList = new List<LogInfo>();
 
                 for (int i = 0; i < lines.Length; i++)
@@ -555,7 +553,7 @@ namespace IntelMonitorBL
                     if (ln.Contains("</pList>") == true)
                     {
                         //analyze the processes
-                        GetLogItemsByTotalTime(ref Processlist, ref totalTimeRunInfoList);
+                        GetLogItemsByTotalTime(ref processList, ref totalTimeRunInfoList);
                     }
                     else
                     {
@@ -597,21 +595,21 @@ namespace IntelMonitorBL
                                         info.processDesc = words[12];
                                         info.processCompany = words[13];
 
-                                        Processlist.Add(info);
+                                        processList.Add(info);
                                     }
                                 }
                             }
                         }
                     }
                 }
-                List<LogInfo> SortedList = SortList(totalTimeRunInfoList);
+                List<LogInfo> sortedList = SortList(totalTimeRunInfoList);
 
                 int j = 0;
                 TimeSpan lasttotaltime = TimeSpan.Zero;
 
                 string buildVer = VAIOCare.Utilities.VCUtilities.VCCommonFunc.Instance.GetBuildVersion();
 
-                foreach (LogInfo item in SortedList)
+                foreach (LogInfo item in sortedList)
                 {
                     if (j < 5)
                     {
@@ -642,12 +640,12 @@ namespace IntelMonitorBL
 
         void GetLogItemsByTotalTime(ref List<ProcessInfo> processlist, ref List<LogInfo> totalTimeRunInfoList)
         {
-            int Procount = processlist.Count;
+            int processCount = processlist.Count;
 
             TimeSpan currtotalTime = TimeSpan.Zero;
             int index = 0;
 
-            for (int i = 0; i < Procount; i++)
+            for (int i = 0; i < processCount; i++)
             {
                 LogInfo processitem = new LogInfo();
                 TimeSpan ts = TimeSpan.Parse(processlist[i].totalTimeRun);
