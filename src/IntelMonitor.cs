@@ -308,7 +308,7 @@ namespace IntelMonitorBL
                 var now = _currentDateTime;
                 var lastBoot = string.Format("{0}/{1:D2}/{2:D2} {3:D2}:{4:D2}:{5:D2}", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
                 VCCommonFunc.SetRegistryValue("FirstBoot", lastBoot);
-                firstBooted = _currentDateTime.ToString();
+                firstBooted = lastBoot;
             }
             DateTime end = default(DateTime);
             //StartupTime summarization
@@ -427,7 +427,7 @@ namespace IntelMonitorBL
             initialstartupboottimecutoffcount = startupboottimecutoffcount;
             //ShutdownTime summarization
             var avgTimeShutdown = GetAvgTime(_currentDateTime.AddDays(-30), _currentDateTime, DiagnosticType.Shutdown, ref shutdownboottimecutoffcount);
-            var avgTimeShutdownForMetrics = GetAvgTime(end.AddDays(-1), end, DiagnosticType.Shutdown, ref initialstartupboottimecutoffcount);
+            var avgTimeShutdownForMetrics = end == default(DateTime) ? TimeSpan.Zero : GetAvgTime(end.AddDays(-1), end, DiagnosticType.Shutdown, ref initialstartupboottimecutoffcount);
             if (avgTimeShutdownForMetrics.TotalSeconds.ToString() == "0") // When last boot happened just a minute or so before last Intel Monitor Collection.
                              {
                 avgTimeShutdownForMetrics = GetAvgTimeAll(DiagnosticType.Shutdown, ref initialstartupboottimecutoffcount); // get average from all collections thus far.)
@@ -629,6 +629,7 @@ namespace IntelMonitorBL
             }
             catch
             {
+                throw;
             }
         }
         public void AddUnResolvedBIdsToMetrics()
@@ -1156,8 +1157,10 @@ namespace IntelMonitorBL
             int count;
             using (var clazz = new ManagementClass("Win32_StartupCommand"))
             {
-                var collection = clazz.GetInstances();
-                count = collection.Count;
+                using (var collection = clazz.GetInstances())
+                {
+                    count = collection.Count;
+                }
             }
             return count;
         }

@@ -27,7 +27,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         internal ManagementObjectCollection(int count)
         {
@@ -35,5 +35,9 @@ namespace System.Management
         }
 
         public int Count { get; private set; }
+
+        public void Dispose()
+        {
+        }
     }
 }
