@@ -59,10 +59,10 @@ namespace IntelMonitorBL
                     string[] plistfiles = Directory.GetFiles(UpldReports, "*.plist");
 
                     string fileContent = string.Empty;
-                    string headerContent = string.Empty;
-                    string processContent = string.Empty;
                     foreach (string filePath in plistfiles)
                     {
+                        string headerContent = string.Empty;
+                        string processContent = string.Empty;
                         using (StreamReader fileReader = new StreamReader(filePath))
                         {
                             fileContent = fileReader.ReadToEnd();
@@ -108,14 +108,14 @@ namespace IntelMonitorBL
                     string[] SCPfiles = Directory.GetFiles(UpldReports, "*.tdt");
 
                     string fileContent = string.Empty;
-                    string headerContent = string.Empty;
-                    string cStateContent = string.Empty;
-                    string SStateContent = string.Empty;
 
                     int index = -1;
 
                     foreach (string filePath in SCPfiles)
                     {
+                        string headerContent = string.Empty;
+                        string cStateContent = string.Empty;
+                        string SStateContent = string.Empty;
                         index = filePath.LastIndexOf("\\");
                         if (index != -1)
                         {
@@ -293,7 +293,10 @@ namespace IntelMonitorBL
                                 index = contentTmp.IndexOf("[HeaderV5]");
                                 int index11 = contentTmp.LastIndexOf("[VersionDate]");
 
-                                headerContent = contentTmp.Substring(index, index11 - index);
+                                if (index != -1 && index11 > index)
+                                {
+                                    headerContent = contentTmp.Substring(index, index11 - index);
+                                }
 
                                 ProcessBattHeader(headerContent, ref startTime, ref endTime);
 
@@ -364,8 +367,15 @@ namespace IntelMonitorBL
                     end1 = words[4];
                     end1 = end1.Remove(end1.Length - 1);
 
-                    DateTime.TryParse(start1, out start);
-                    DateTime.TryParse(end1, out end);
+                    DateTime parsed;
+                    if (DateTime.TryParse(start1, out parsed))
+                    {
+                        start = parsed;
+                    }
+                    if (DateTime.TryParse(end1, out parsed))
+                    {
+                        end = parsed;
+                    }
                 }
             }
             catch
@@ -429,7 +439,6 @@ namespace IntelMonitorBL
             string value = string.Empty;
 
             double dVal = 0;
-            int intVal = 0;
 
             string startTimestr = lines[2].Split(',')[0];
             string endtimeStr = lines[lines.Length - 2].Split(',')[0];
@@ -452,6 +461,7 @@ namespace IntelMonitorBL
                 line = lines[i];
                 if (!string.IsNullOrEmpty(line) && line.Contains("_Total"))
                 {
+                    int intVal = 0;
                     value = line.Split(',')[4];
                     if (double.TryParse(value, out dVal))
                     {
@@ -560,7 +570,7 @@ namespace IntelMonitorBL
                         if (ln.Contains("<pList:") == true)
                         {
                             colIndex = ln.IndexOf(":");
-                            if (colIndex != -1)
+                            if (colIndex != -1 && ln.IndexOf(',') > colIndex)
                             {
                                 timespan = ln.Substring(colIndex + 1, ln.Length - colIndex - 2);
 
@@ -648,7 +658,11 @@ namespace IntelMonitorBL
             for (int i = 0; i < processCount; i++)
             {
                 LogInfo processitem = new LogInfo();
-                TimeSpan ts = TimeSpan.Parse(processlist[i].totalTimeRun);
+                TimeSpan ts;
+                if (!TimeSpan.TryParse(processlist[i].totalTimeRun, out ts))
+                {
+                    continue;
+                }
 
                 processitem.ProcessName = processlist[i].ProcessName;
                 processitem.ProcessVer = processlist[i].ProcessVer;
