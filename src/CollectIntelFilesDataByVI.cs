@@ -685,6 +685,11 @@ namespace IntelMonitorBL
                 string brightnessContent = battContent.Substring(brightnessPos, battContent.Length - brightnessPos - 1);
                 RecordCommonTdtContent(profileName, brightnessContent, serialNum, dtStart, dtEnd);
             }
+            else if (systemChargeDischargePos != -1)
+            {
+                string systemChargeDischargeContent = battContent.Substring(systemChargeDischargePos, battContent.Length - systemChargeDischargePos - 1);
+                RecordCommonTdtContent(profileName, systemChargeDischargeContent, serialNum, dtStart, dtEnd);
+            }
         }
         #endregion
 
@@ -784,7 +789,7 @@ namespace IntelMonitorBL
 
             //WifiStateTransit
             int wifiStateTransitPos = wifiContent.IndexOf(@"[WifiStateTransit]");
-            if (wifiStateTransitPos != -1 && wifiStatesPos < wifiStateTransitPos)
+            if (wifiStateTransitPos != -1 && wifiStatesPos != -1 && wifiStatesPos < wifiStateTransitPos)
             {
                 string wifiStateTransit = wifiContent.Substring(wifiStatesPos, wifiStateTransitPos - wifiStatesPos);
                 RecordWifiContent(wifiStateTransit, serialNum, dtStart, dtEnd);
@@ -792,7 +797,7 @@ namespace IntelMonitorBL
 
             //WifiConnected
             int wifiConnectedPos = wifiContent.IndexOf(@"[WifiConnected]");
-            if (wifiConnectedPos != -1 && wifiStateTransitPos < wifiConnectedPos)
+            if (wifiConnectedPos != -1 && wifiStateTransitPos != -1 && wifiStateTransitPos < wifiConnectedPos)
             {
                 string wifiConnected = wifiContent.Substring(wifiStateTransitPos, wifiConnectedPos - wifiStateTransitPos);
                 RecordWifiContent(wifiConnected, serialNum, dtStart, dtEnd);
@@ -800,7 +805,7 @@ namespace IntelMonitorBL
 
             //WifiErrors
             int wifiErrorsPos = wifiContent.IndexOf(@"[WifiErrors]");
-            if (wifiErrorsPos != -1 && wifiConnectedPos < wifiErrorsPos)
+            if (wifiErrorsPos != -1 && wifiConnectedPos != -1 && wifiConnectedPos < wifiErrorsPos)
             {
                 string wifiErrors = wifiContent.Substring(wifiConnectedPos, wifiErrorsPos - wifiConnectedPos);
                 RecordWifiContent(wifiErrors, serialNum, dtStart, dtEnd);
@@ -808,7 +813,7 @@ namespace IntelMonitorBL
 
             //WifiAccessPoints
             int wifiAccessPointsPos = wifiContent.IndexOf(@"[WifiAccessPoints]");
-            if (wifiAccessPointsPos != -1 && wifiErrorsPos < wifiAccessPointsPos)
+            if (wifiAccessPointsPos != -1 && wifiErrorsPos != -1 && wifiErrorsPos < wifiAccessPointsPos)
             {
                 string wifiAccessPoints = wifiContent.Substring(wifiErrorsPos, wifiAccessPointsPos - wifiErrorsPos);
                 RecordWifiContent(wifiAccessPoints, serialNum, dtStart, dtEnd);
@@ -816,7 +821,7 @@ namespace IntelMonitorBL
 
             //WifiRss
             int wifiRssPos = wifiContent.IndexOf(@"[WifiRss]");
-            if (wifiRssPos != -1 && wifiAccessPointsPos < wifiRssPos)
+            if (wifiRssPos != -1 && wifiAccessPointsPos != -1 && wifiAccessPointsPos < wifiRssPos)
             {
                 string wifiRss = wifiContent.Substring(wifiAccessPointsPos, wifiRssPos - wifiAccessPointsPos);
                 RecordWifiContent(wifiRss, serialNum, dtStart, dtEnd);
@@ -824,7 +829,7 @@ namespace IntelMonitorBL
 
             //WifiChannel
             int wifiChannelPos = wifiContent.IndexOf(@"[WifiChannel]");
-            if (wifiChannelPos != -1 && wifiRssPos < wifiChannelPos)
+            if (wifiChannelPos != -1 && wifiRssPos != -1 && wifiRssPos < wifiChannelPos)
             {
                 string wifiChannel = wifiContent.Substring(wifiRssPos, wifiChannelPos - wifiRssPos);
                 RecordWifiContent(wifiChannel, serialNum, dtStart, dtEnd);
@@ -832,11 +837,14 @@ namespace IntelMonitorBL
 
             //WifiLocales
             int wifiLocalesPos = wifiContent.IndexOf(@"[WifiLocales]");
-            if (wifiAccessPointsPos != -1 && wifiChannelPos < wifiLocalesPos)
+            if (wifiLocalesPos != -1 && wifiChannelPos < wifiLocalesPos)
             {
                 //WifiLocales
-                string wifiLocales = wifiContent.Substring(wifiChannelPos, wifiLocalesPos - wifiChannelPos);
-                RecordWifiContent(wifiLocales, serialNum, dtStart, dtEnd);
+                if (wifiChannelPos != -1)
+                {
+                    string wifiLocales = wifiContent.Substring(wifiChannelPos, wifiLocalesPos - wifiChannelPos);
+                    RecordWifiContent(wifiLocales, serialNum, dtStart, dtEnd);
+                }
 
                 if (wifiLocalesPos < wifiContent.Length)
                 {
